@@ -106,7 +106,7 @@ namespace AldeRix
                     return;
                 }
                 bFirstLoadDB = true;
-                MainWindow.UpdateProcess(false, null);
+                AldeRix.MainWindow.UpdateProcess(false, null);
             }
 
             //Read common configs

@@ -143,4 +143,19 @@ namespace AldeRix
 
         public event PropertyChangedEventHandler PropertyChanged;
     }
+
+    public enum ITEMTYPE
+    {
+        ITEM_FILE,
+        ITEM_PROCESS
+    }
+
+    /// <summary>
+    /// ScanStatus is an int that otherwise holds the engine's 0x2000 codes, so this is a constant
+    /// and not an enum.
+    /// </summary>
+    public static class THREATSTATUS
+    {
+        public const int THREAT_NONE = 0;
+    }
 }

@@ -163,4 +163,25 @@ namespace AldeRix
         public int FileCount { get; set; }
         public int ThreatCount { get; set; }
     }
+
+    /// <summary>
+    /// Stored as int in LogsSummary.Type.
+    /// </summary>
+    public enum LogEventSetType
+    {
+        Scan,
+        FileMon
+    }
+
+    /// <summary>
+    /// Stored as int in LogsDetails.Type.
+    /// </summary>
+    public enum LogEventDetailType
+    {
+        Scan_Start,
+        Scan_Detect,
+        Scan_Solve_Quarantine,
+        Scan_Solve_Delete,
+        FileMon_Detect
+    }
 }

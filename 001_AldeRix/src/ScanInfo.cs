@@ -18,7 +18,7 @@ namespace AldeRix
         public event PropertyChangedEventHandler PropertyChanged;
 
         public string ScanGuid { get; set; }
-        public (int, string)[] ScanTarget { get; set; }
+        public (int Type, string Path)[] ScanTarget { get; set; }
         public List<ItemScanInfo> ThreatList = new List<ItemScanInfo>();
 
         private string _currentFile;

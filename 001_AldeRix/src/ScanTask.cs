@@ -17,6 +17,24 @@ namespace AldeRix
 
         public static event EventHandler<EventArgs> SetLastScanTimeEvent;
 
+        /// <summary>
+        /// The values are the ScanInfo.Type codes that ArrangeScan switches on.
+        /// </summary>
+        public enum ScanTaskType
+        {
+            QuickScan = 1,
+            FullScan = 2,
+            CustomScan = 3
+        }
+
+        /// <summary>
+        /// ScanThread walks only targets of type Folder; a file path is walked as itself.
+        /// </summary>
+        public enum ScanTaskScanLocationType
+        {
+            Folder = 1
+        }
+
         public static void AddScanTask(int type, (int Type, string Path)[] targetPath = null)
         {
             var guid = Guid.NewGuid().ToString();

@@ -6,9 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using AldeRix.DB;
-using AldeRix.Win32;
-using BeldaLinFileAnalyser;
 
 namespace AldeRix
 {

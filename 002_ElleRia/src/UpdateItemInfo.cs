@@ -18,6 +18,7 @@ namespace ElleRia
 
         private OperationStatus _status;
         private OperationType _type;
+        private string _details;
 
         public string Id
         {
@@ -73,7 +74,12 @@ namespace ElleRia
 
         public string Details
         {
-            get;set;
+            get => _details;
+            set
+            {
+                _details = value;
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Details)));
+            }
         }
 
 

@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace AldeRix
+{
+    /// <summary>
+    /// What is kept about one quarantined file, in {FileId}.json beside {FileId}.bin.
+    /// </summary>
+    public class QuarantineInfo
+    {
+        public string FileId { get; set; }
+
+        /// <summary>
+        /// The original full path, where Recover puts the file back.
+        /// </summary>
+        public string FileName { get; set; }
+
+        public string ThreatName { get; set; }
+
+        public long FileSize { get; set; }
+
+        public string QuarantineTime { get; set; }
+
+        public string FileSHA1 { get; set; }
+    }
+
+    /// <summary>
+    /// Each quarantined file is moved into the folder as {id}.bin, with its QuarantineInfo beside
+    /// it as {id}.json. The folder is passed in so callers can name another one.
+    /// </summary>
+    public static class Quarantine
+    {
+        /// <summary>
+        /// Made by the first Isolate; until then the quarantine window lists nothing.
+        /// </summary>
+        public static readonly string QuarantineDir = App.ProgramPath + "Quarantine\\";
+
+        /// <summary>
+        /// The info is written only after the move succeeded, so a failed move leaves no entry.
+        /// The hash is taken before the move; a file that can't be hashed is still isolated.
+        /// </summary>
+        public static bool Isolate(string filePath, string threatName, string quarantineDir)
+        {
+            try
+            {
+                var sbFileSHA1 = new StringBuilder();
+                var info = new QuarantineInfo
+                {
+                    FileId = Guid.NewGuid().ToString("N"),
+                    FileName = filePath,
+                    ThreatName = threatName,
+                    FileSize = new FileInfo(filePath).Length,
+                    QuarantineTime = DateTime.Now.ToString(),
+                    FileSHA1 = FileUtil.GetSHA1HashFromFile(filePath, ref sbFileSHA1) ? sbFileSHA1.ToString() : null
+                };
+                Directory.CreateDirectory(quarantineDir);
+                if (!FileUtil.KillLockedProcessesAndMoveFile(filePath, Path.Combine(quarantineDir, info.FileId + ".bin")))
+                    return false;
+                File.WriteAllText(Path.Combine(quarantineDir, info.FileId + ".json"), JsonConvert.SerializeObject(info));
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Null when the entry has no readable info.
+        /// </summary>
+        public static QuarantineInfo LoadFileInfo(string fileId, string quarantineDir)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<QuarantineInfo>(
+                    File.ReadAllText(Path.Combine(quarantineDir, fileId + ".json")));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Moves the file back to its original path, then drops the entry. A file already standing
+        /// there is replaced.
+        /// </summary>
+        public static bool Recover(string fileId, string quarantineDir)
+        {
+            var info = LoadFileInfo(fileId, quarantineDir);
+            if (info == null) return false;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(info.FileName));
+                if (!FileUtil.MoveFile(Path.Combine(quarantineDir, fileId + ".bin"), info.FileName)) return false;
+                File.Delete(Path.Combine(quarantineDir, fileId + ".json"));
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        public static bool Delete(string fileId, string quarantineDir)
+        {
+            try
+            {
+                var deleted = FileUtil.DeleteFile(Path.Combine(quarantineDir, fileId + ".bin"));
+                File.Delete(Path.Combine(quarantineDir, fileId + ".json"));
+                return deleted;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ElleRia
+{
+    public enum OperationStatus
+    {
+        Processing,
+        Finished,
+        Error
+    }
+}
