@@ -155,11 +155,12 @@ namespace AldeRix
                     return false;
                 }
             }
+            var row = new FileTrustTable {FilePath = filePath, FileSHA1 = fileSHA1};
             try
             {
                 using (new WriterGuard(App.TrustListLock))
                 {
-                    trustList.FileTrustTables.Add(new FileTrustTable {FilePath = filePath, FileSHA1 = fileSHA1});
+                    trustList.FileTrustTables.Add(row);
                     // The cache is appended only after the save succeeds, so a duplicate pair
                     // leaves the cache unchanged and returns false.
                     await trustList.SaveChangesAsync();
@@ -171,6 +172,12 @@ namespace AldeRix
             }
             catch
             {
+                // The failed row leaves the shared context, so later saves do not try it again.
+                using (new WriterGuard(App.TrustListLock))
+                {
+                    trustList.Entry(row).State = EntityState.Detached;
+                }
+
                 return false;
             }
         }

@@ -86,9 +86,9 @@ namespace AldeRix
         {
             try
             {
-                // FileMode.Open without an access argument requests read/write access, so a
-                // read-only file or one opened elsewhere makes this return false.
-                FileStream file = new FileStream(fileName, FileMode.Open);
+                // Read access only, so read-only files and files that others hold open for
+                // reading can be hashed.
+                FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 MD5 md5Provider = new MD5CryptoServiceProvider();
                 byte[] retVal = md5Provider.ComputeHash(file);
                 file.Close();
@@ -120,7 +120,7 @@ namespace AldeRix
         {
             try
             {
-                FileStream file = new FileStream(fileName, FileMode.Open);
+                FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 SHA1 sha1Provider = new SHA1CryptoServiceProvider();
                 byte[] retVal = sha1Provider.ComputeHash(file);
                 file.Close();

@@ -62,7 +62,9 @@ namespace AldeRix
 
         /// <summary>
         /// Update_Period is read on every round, so a change on the settings page takes effect
-        /// without a restart; zero turns the silent update off. After it the virus DB is reloaded.
+        /// without a restart; zero turns the silent update off. After it the virus DB is reloaded;
+        /// the engine replaces its signatures only once the new ones are read, so scans never meet
+        /// an empty engine.
         /// </summary>
         private void UpdateTimer()
         {
@@ -75,7 +77,6 @@ namespace AldeRix
                 lastUpdate = DateTime.Now;
                 UpdateProcess(true, () =>
                 {
-                    DBUtil.ClearDB();
                     DBUtil.LoadDB();
                     VersionInfo.GetVersionInfo();
                     Dispatcher.Invoke(_aboutPage.UpdateInfo);

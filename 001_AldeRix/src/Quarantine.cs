@@ -27,19 +27,23 @@ namespace AldeRix
     }
 
     /// <summary>
-    /// Each quarantined file is moved into the folder as {id}.bin, with its QuarantineInfo beside
+    /// Each quarantined file is kept in the folder as {id}.bin, its bytes each XOR-ed with
+    /// XorKey so that the threat no longer stands there as it was, with its QuarantineInfo beside
     /// it as {id}.json. The folder is passed in so callers can name another one.
     /// </summary>
     public static class Quarantine
     {
+        private const byte XorKey = 0x5A;
+
         /// <summary>
         /// Made by the first Isolate; until then the quarantine window lists nothing.
         /// </summary>
         public static readonly string QuarantineDir = App.ProgramPath + "Quarantine\\";
 
         /// <summary>
-        /// The info is written only after the move succeeded, so a failed move leaves no entry.
-        /// The hash is taken before the move; a file that can't be hashed is still isolated.
+        /// The info is written only after the .bin is written and the original deleted, so a
+        /// failure leaves no entry. The hash is taken first; a file that can't be hashed is still
+        /// isolated.
         /// </summary>
         public static bool Isolate(string filePath, string threatName, string quarantineDir)
         {
@@ -56,8 +60,13 @@ namespace AldeRix
                     FileSHA1 = FileUtil.GetSHA1HashFromFile(filePath, ref sbFileSHA1) ? sbFileSHA1.ToString() : null
                 };
                 Directory.CreateDirectory(quarantineDir);
-                if (!FileUtil.KillLockedProcessesAndMoveFile(filePath, Path.Combine(quarantineDir, info.FileId + ".bin")))
+                var binPath = Path.Combine(quarantineDir, info.FileId + ".bin");
+                File.WriteAllBytes(binPath, Xor(File.ReadAllBytes(filePath)));
+                if (!FileUtil.KillLockedProcessesAndDeleteFile(filePath))
+                {
+                    File.Delete(binPath);
                     return false;
+                }
                 File.WriteAllText(Path.Combine(quarantineDir, info.FileId + ".json"), JsonConvert.SerializeObject(info));
                 return true;
             }
@@ -84,8 +93,8 @@ namespace AldeRix
         }
 
         /// <summary>
-        /// Moves the file back to its original path, then drops the entry. A file already standing
-        /// there is replaced.
+        /// Writes the file's bytes back to its original path, then drops the entry. A file already
+        /// standing there is replaced.
         /// </summary>
         public static bool Recover(string fileId, string quarantineDir)
         {
@@ -94,7 +103,9 @@ namespace AldeRix
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(info.FileName));
-                if (!FileUtil.MoveFile(Path.Combine(quarantineDir, fileId + ".bin"), info.FileName)) return false;
+                var binPath = Path.Combine(quarantineDir, fileId + ".bin");
+                File.WriteAllBytes(info.FileName, Xor(File.ReadAllBytes(binPath)));
+                File.Delete(binPath);
                 File.Delete(Path.Combine(quarantineDir, fileId + ".json"));
                 return true;
             }
@@ -102,6 +113,13 @@ namespace AldeRix
             {
                 return false;
             }
+        }
+
+        private static byte[] Xor(byte[] bytes)
+        {
+            for (var i = 0; i < bytes.Length; i++)
+                bytes[i] ^= XorKey;
+            return bytes;
         }
 
         public static bool Delete(string fileId, string quarantineDir)

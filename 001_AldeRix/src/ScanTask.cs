@@ -164,6 +164,8 @@ namespace AldeRix
 
         private static void ScanThread(ScanInfo info)
         {
+            // A scan stopped or removed while it waited in the queue does not run.
+            if (info.ScanProgressState == 4) return;
             info.ScanProgressState = 1;
             info.StartTime = DateTime.Now;
             // Only the short date in the current culture is stored and shown as the last scan

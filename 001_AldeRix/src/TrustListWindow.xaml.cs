@@ -192,7 +192,7 @@ namespace AldeRix
             {
                 // -1 means the file could not be read; any other value counts newly added rows, 0
                 // included.
-                var i = await TrustList.ImportTrustList(openDialog.FileName);
+                var i = await Task.Run(() => TrustList.ImportTrustList(openDialog.FileName));
                 if (i == -1)
                 {
                     MessageBox.Show(App.GetString("TrustListWindowImportFailed"), App.GetString("Warning"),

@@ -36,8 +36,8 @@ namespace AldeRix.Tests
         }
 
         /// <summary>
-        /// FileMode.Open asks for write access too, so a file held open for reading by another
-        /// stream can't be hashed; Scan reports such a file as not accessible.
+        /// A file that another stream holds without sharing can't be read; Scan reports it as not
+        /// accessible.
         /// </summary>
         [Fact]
         public void HashOfAFileHeldOpenWithoutSharingFails()
@@ -49,6 +49,21 @@ namespace AldeRix.Tests
                 Assert.False(FileUtil.GetSHA1HashFromFile(path, ref sbFileSHA1));
             }
 
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void FileHeldOpenForReadingByAnotherStreamIsHashed()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "abc");
+            var sbFileSHA1 = new StringBuilder();
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.True(FileUtil.GetSHA1HashFromFile(path, ref sbFileSHA1));
+            }
+
+            Assert.Equal("a9993e364706816aba3e25717850c26c9cd0d89d", sbFileSHA1.ToString());
             File.Delete(path);
         }
     }

@@ -3,6 +3,9 @@ using System.Threading;
 using AldeRix;
 using Xunit;
 
+// Mono 6.8 now and then crashes (SIGSEGV) when the test classes run on parallel threads.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AldeRix.Tests
 {
     /// <summary>
