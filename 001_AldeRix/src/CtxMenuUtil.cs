@@ -11,10 +11,12 @@ namespace AldeRix
         /// </summary>
         public static bool CheckCtxMenu()
         {
-            RegistryKey FileSub = Registry.ClassesRoot.OpenSubKey(@"*\shell\X-Sec Antivirus");
-            RegistryKey FolderSub = Registry.ClassesRoot.OpenSubKey(@"folder\shell\X-Sec Antivirus");
-            if (FileSub == null && FolderSub == null) return false;
-            else return true;
+            using (RegistryKey FileSub = Registry.ClassesRoot.OpenSubKey(@"*\shell\X-Sec Antivirus"),
+                FolderSub = Registry.ClassesRoot.OpenSubKey(@"folder\shell\X-Sec Antivirus"))
+            {
+                if (FileSub == null && FolderSub == null) return false;
+                else return true;
+            }
         }
 
         /// <summary>
@@ -26,17 +28,24 @@ namespace AldeRix
             try
             {
                 //  文件右键菜单项
-                RegistryKey FileSub = Registry.ClassesRoot.CreateSubKey(@"*\shell\X-Sec Antivirus");
-                FileSub.SetValue(null, App.GetString("CtxMenuDescription"));
-                FileSub.SetValue(@"Icon", $@"{App.ProgramPath}AldeRix.exe");
+                // Each created key is disposed once written, so no handle stays open.
+                using (RegistryKey FileSub = Registry.ClassesRoot.CreateSubKey(@"*\shell\X-Sec Antivirus"))
+                {
+                    FileSub.SetValue(null, App.GetString("CtxMenuDescription"));
+                    FileSub.SetValue(@"Icon", $@"{App.ProgramPath}AldeRix.exe");
+                }
                 // The exe path and %1 are both quoted, so paths with spaces each arrive as one
                 // argument.
-                Registry.ClassesRoot.CreateSubKey(@"*\shell\X-Sec Antivirus\command").SetValue(null, $@"""{App.ProgramPath}AldeRix.exe"" ""%1""");
+                using (RegistryKey FileCommand = Registry.ClassesRoot.CreateSubKey(@"*\shell\X-Sec Antivirus\command"))
+                    FileCommand.SetValue(null, $@"""{App.ProgramPath}AldeRix.exe"" ""%1""");
                 //  文件夹右键菜单项
-                RegistryKey FolderSub = Registry.ClassesRoot.CreateSubKey(@"folder\shell\X-Sec Antivirus");
-                FolderSub.SetValue(null, App.GetString("CtxMenuDescription"));
-                FolderSub.SetValue(@"Icon", $@"{App.ProgramPath}AldeRix.exe");
-                Registry.ClassesRoot.CreateSubKey(@"folder\shell\X-Sec Antivirus\command").SetValue(null, $@"""{App.ProgramPath}AldeRix.exe"" ""%1""");
+                using (RegistryKey FolderSub = Registry.ClassesRoot.CreateSubKey(@"folder\shell\X-Sec Antivirus"))
+                {
+                    FolderSub.SetValue(null, App.GetString("CtxMenuDescription"));
+                    FolderSub.SetValue(@"Icon", $@"{App.ProgramPath}AldeRix.exe");
+                }
+                using (RegistryKey FolderCommand = Registry.ClassesRoot.CreateSubKey(@"folder\shell\X-Sec Antivirus\command"))
+                    FolderCommand.SetValue(null, $@"""{App.ProgramPath}AldeRix.exe"" ""%1""");
             }
             catch (Exception)
             {
@@ -49,10 +58,10 @@ namespace AldeRix
         {
             try
             {
-                // DeleteSubKeyTree throws when the key is absent. The folder key is then not tried
-                // and false is returned.
-                Registry.ClassesRoot.DeleteSubKeyTree(@"*\shell\X-Sec Antivirus");
-                Registry.ClassesRoot.DeleteSubKeyTree(@"folder\shell\X-Sec Antivirus");
+                // An absent key is passed over, so a menu with only one of its two entries is
+                // still removed.
+                Registry.ClassesRoot.DeleteSubKeyTree(@"*\shell\X-Sec Antivirus", false);
+                Registry.ClassesRoot.DeleteSubKeyTree(@"folder\shell\X-Sec Antivirus", false);
             }
             catch (Exception)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Data.SQLite;
 using System.Linq;
 using System.Text;
@@ -116,17 +117,23 @@ namespace AldeRix
         /// <returns></returns>
         public static async Task<bool> AddFileCacheListItem(string fileSHA1, string result)
         {
+            var row = new FileCacheTable() { FileSHA1 = fileSHA1, Result = result };
             try
             {
                 using (var _ = new WriterGuard(App.FileCacheLock))
                 {
-                    fileCache.FileCacheTables.Add(new FileCacheTable() { FileSHA1 = fileSHA1, Result = result });
-                    ObjFileCacheList.Add(new FileCacheInfo(fileSHA1, result));//更新缓存
+                    fileCache.FileCacheTables.Add(row);
+                    // The list gains the entry only after the save succeeds, so a hash already
+                    // stored leaves it unchanged and returns false.
                     await fileCache.SaveChangesAsync();
+                    ObjFileCacheList.Add(new FileCacheInfo(fileSHA1, result));//更新缓存
                 }
             }
             catch
             {
+                // The failed row leaves the shared context, so later saves do not try it again.
+                using (var _ = new WriterGuard(App.FileCacheLock))
+                    fileCache.Entry(row).State = EntityState.Detached;
                 return false;
             }
             return true;

@@ -346,6 +346,13 @@ namespace AldeRix
             {
                 ImportRecordCount = -1;
             }
+            finally
+            {
+                // The imported file is released, whether or not it could be read.
+                sqliteDataReader?.Close();
+                sqliteCmd.Dispose();
+                importsqliteConn.Dispose();
+            }
 
             // A read failure returns -1 before anything is added.
             if (ImportRecordCount == -1) return ImportRecordCount;

@@ -86,12 +86,12 @@ namespace AldeRix
         {
             try
             {
-                // Read access only, so read-only files and files that others hold open for
-                // reading can be hashed.
-                FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 MD5 md5Provider = new MD5CryptoServiceProvider();
-                byte[] retVal = md5Provider.ComputeHash(file);
-                file.Close();
+                byte[] retVal;
+                // Read access only, so read-only files and files that others hold open for
+                // reading can be hashed. The stream is closed even when reading fails partway.
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+                    retVal = md5Provider.ComputeHash(file);
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
                 {
@@ -120,10 +120,10 @@ namespace AldeRix
         {
             try
             {
-                FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 SHA1 sha1Provider = new SHA1CryptoServiceProvider();
-                byte[] retVal = sha1Provider.ComputeHash(file);
-                file.Close();
+                byte[] retVal;
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+                    retVal = sha1Provider.ComputeHash(file);
                 StringBuilder sb = new StringBuilder();
                 foreach (var t in retVal)
                 {

@@ -48,10 +48,12 @@ namespace AldeRix
             {
                 _itemPath = value;
 
-                // If no icon can be extracted, the previous image is kept.
+                // If no icon can be extracted, the previous image is kept. The bitmap is a copy, so
+                // the icon is disposed at once.
                 try
                 {
-                    _image = Icon.ExtractAssociatedIcon(_itemPath)?.ToBitmap();
+                    using (var icon = Icon.ExtractAssociatedIcon(_itemPath))
+                        _image = icon?.ToBitmap();
                 }
                 catch
                 {
@@ -90,15 +92,22 @@ namespace AldeRix
             get
             {
                 // Any failure, including having no image, yields null, so the binding shows no
-                // icon.
+                // icon. The source copies the GDI bitmap that GetHbitmap makes, which is then
+                // deleted.
+                var hBitmap = IntPtr.Zero;
                 try
                 {
-                    return Imaging.CreateBitmapSourceFromHBitmap(_image?.GetHbitmap() ?? IntPtr.Zero,
+                    hBitmap = _image?.GetHbitmap() ?? IntPtr.Zero;
+                    return Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
                         IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 }
                 catch
                 {
                     return null;
+                }
+                finally
+                {
+                    WindowsNativeMethods.DeleteObject(hBitmap);
                 }
             }
         }

@@ -12,7 +12,11 @@ namespace AldeRix
 {
     public static class ScanTask
     {
-        public static Dictionary<string, ScanInfo> ScanLists = new Dictionary<string, ScanInfo>();
+        /// <summary>
+        /// Added to and removed from by the window and the Explorer menu's watcher while the queue
+        /// and list threads walk it, so it is a concurrent dictionary.
+        /// </summary>
+        public static ConcurrentDictionary<string, ScanInfo> ScanLists = new ConcurrentDictionary<string, ScanInfo>();
         private static readonly ConcurrentQueue<Thread> ScanQueue = new ConcurrentQueue<Thread>();
 
         public static event EventHandler<EventArgs> SetLastScanTimeEvent;
@@ -215,7 +219,7 @@ namespace AldeRix
             });
             // Two scanner threads consume the bag, or one on a single-processor machine.
             for (var i = 0; i < (Environment.ProcessorCount == 1 ? 1 : 2); i++)
-                searchDisk.Add(new Thread(async () =>
+                searchDisk.Add(new Thread(() =>
                 {
                     // The scanners exit only when every top-level target has been walked (each
                     // raises count once) and the bag is drained. Until then an empty bag just
@@ -252,9 +256,11 @@ namespace AldeRix
                                     info.CurrentFile = target.Path;
                                 }
 
+                                // The scan is waited for on this thread, so the thread lives until
+                                // the bag is drained and ScanThread's watch loop sees the job end.
                                 var scanResult =
-                                    await scan.ScanSingleFile(target.Path, info.Scan_Heur,
-                                        info.Scan_Cloud);
+                                    scan.ScanSingleFile(target.Path, info.Scan_Heur,
+                                        info.Scan_Cloud).GetAwaiter().GetResult();
                                 if (scanResult.DetectEngine != "none")
                                 {
                                     lock (lockObjScan)
@@ -367,7 +373,7 @@ namespace AldeRix
                 // The state is set to 4 before removal so that a running ScanThread aborts its
                 // workers and keeps state 4.
                 info.ScanProgressState = 4;
-                ScanLists.Remove(scanGuid);
+                ScanLists.TryRemove(scanGuid, out _);
             }
         }
 
@@ -496,20 +502,21 @@ namespace AldeRix
         public static List<string> GetDeviceId(bool withRemovableDevice = false)
         {
             var list = new List<string>();
-            var search = new ManagementObjectSearcher("SELECT  *  From  Win32_LogicalDisk ");
             // Win32_LogicalDisk DriveType codes match System.IO.DriveType, which gives 2 for
             // removable and 3 for fixed.
-            foreach (ManagementObject mo in search.Get())
-                switch (int.Parse(mo["DriveType"].ToString()))
-                {
-                    case (int) DriveType.Removable:
-                        if (withRemovableDevice)
+            using (var search = new ManagementObjectSearcher("SELECT  *  From  Win32_LogicalDisk "))
+            using (var disks = search.Get())
+                foreach (ManagementObject mo in disks)
+                    switch (int.Parse(mo["DriveType"].ToString()))
+                    {
+                        case (int) DriveType.Removable:
+                            if (withRemovableDevice)
+                                list.Add(mo["DeviceID"].ToString());
+                            break;
+                        case (int) DriveType.Fixed:
                             list.Add(mo["DeviceID"].ToString());
-                        break;
-                    case (int) DriveType.Fixed:
-                        list.Add(mo["DeviceID"].ToString());
-                        break;
-                }
+                            break;
+                    }
 
             return list;
         }

@@ -312,8 +312,11 @@ namespace AldeRix
 						case ITEMTYPE.ITEM_FILE:
 							try
 							{
-								// true stores entry names as Unicode text. A file that throws here
-								// is listed and skipped rather than ending the archive.
+								// true stores entry names as Unicode text. Add only queues the file
+								// and CommitUpdate reads it, so it is opened here first: a file that
+								// is missing or locked is listed and skipped rather than ending the
+								// archive.
+								File.OpenRead(info.ItemPath).Dispose();
 								fs.Add(info.ItemPath, CompressionMethod.Deflated, true);
 							}
 							catch

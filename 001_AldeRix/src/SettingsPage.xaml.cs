@@ -622,13 +622,14 @@ namespace AldeRix
 
         /// <summary>
         /// Text that is not a whole number is ignored, and the last valid period stays in effect.
-        /// This covers empty text, "1.5" and values beyond int range. Zero and negative numbers
-        /// pass TryParse and are stored. For example, "24" becomes a one-day TimeSpan and is saved
-        /// as "24".
+        /// This covers empty text, "1.5" and values beyond int range. Negative numbers, which
+        /// GetProgramConfig refuses at the next start, and more hours than a TimeSpan holds are
+        /// ignored too; zero is stored and turns the update off. For example, "24" becomes a
+        /// one-day TimeSpan and is saved as "24".
         /// </summary>
         private void Tb_UpdatePeriod_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (!int.TryParse(tb_UpdatePeriod.Text, out var time))
+            if (!int.TryParse(tb_UpdatePeriod.Text, out var time) || time < 0 || time > TimeSpan.MaxValue.TotalHours)
             {
                 return;
             }

@@ -5,8 +5,8 @@ using System.Text;
 namespace AldeRix
 {
     /// <summary>
-    /// kernel32 imports, in the forms their callers use. The BOOL results come back as int, with 0
-    /// meaning failure.
+    /// kernel32 and gdi32 imports, in the forms their callers use. The BOOL results come back as
+    /// int, with 0 meaning failure.
     /// </summary>
     static public class WindowsNativeMethods
     {
@@ -42,6 +42,9 @@ namespace AldeRix
         /// </summary>
         [DllImport("kernel32", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true)]
         public static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
+
+        [DllImport("gdi32", SetLastError = true)]
+        public static extern int DeleteObject(IntPtr hObject);
 
         [StructLayout(LayoutKind.Sequential)]
         public struct MEMORYSTATUSEX

@@ -49,5 +49,22 @@ namespace AldeRix.Tests
             ScanTask.PauseOrResumeScan("stop-paused");
             Assert.Equal(4, paused.ScanProgressState);
         }
+
+        /// <summary>
+        /// ExecuteQueue's thread counts the running scans while the Explorer menu's watcher adds
+        /// one, the way AddScanTask does.
+        /// </summary>
+        [Fact]
+        public void AddingAScanWhileTheQueueWalksTheListDoesNotBreakTheWalk()
+        {
+            AddScan("walk-running", 1);
+
+            using (var walk = ScanTask.ScanLists.GetEnumerator())
+            {
+                Assert.True(walk.MoveNext());
+                AddScan("walk-added", 3);
+                walk.MoveNext();
+            }
+        }
     }
 }
