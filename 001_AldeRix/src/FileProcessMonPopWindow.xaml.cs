@@ -7,7 +7,7 @@ using System.Windows;
 namespace AldeRix
 {
     /// <summary>
-    /// Interaction logic for FileMonPopWindow.xaml
+    /// Interaction logic for FileProcessMonPopWindow.xaml
     /// </summary>
     public partial class FileProcessMonPopWindow : Window
     {
