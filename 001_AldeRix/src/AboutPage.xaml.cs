@@ -43,11 +43,11 @@ namespace AldeRix
                     HttpClient httpClient = new HttpClient();
                     var rssData = await httpClient.GetStringAsync("http://blog.vendor-site.example/feed");
                     var reader = XmlReader.Create(new StringReader(rssData));
-                    // NI is the item being built. View is true only between an <item> start tag
-                    // and its end tag, so channel-level title, link and description elements are
-                    // skipped.
-                    NewsItem NI = null;
-                    bool View = false;
+                    // newsItem is the item being built. inItem is true only between an <item>
+                    // start tag and its end tag, so channel-level title, link and description
+                    // elements are skipped.
+                    NewsItem newsItem = null;
+                    bool inItem = false;
                     while (reader.Read())
                     {
                         // Name is "item" on both the start and the end tag. The start tag begins a
@@ -57,16 +57,16 @@ namespace AldeRix
                             switch (reader.NodeType)
                             {
                                 case XmlNodeType.Element:
-                                    NI = new NewsItem();
-                                    View = true;
+                                    newsItem = new NewsItem();
+                                    inItem = true;
                                     break;
                                 case XmlNodeType.EndElement:
-                                    items.Add(NI);
-                                    View = false;
+                                    items.Add(newsItem);
+                                    inItem = false;
                                     break;
                             }
                         }
-                        if (View)
+                        if (inItem)
                         {
                             switch (reader.Name)
                             {
@@ -74,24 +74,24 @@ namespace AldeRix
                                     // Read() moves onto the element's content. Only a text node is
                                     // taken, so an empty element leaves the property null.
                                     reader.Read();
-                                    if (reader.NodeType == XmlNodeType.Text) NI.Title = reader.Value;
+                                    if (reader.NodeType == XmlNodeType.Text) newsItem.Title = reader.Value;
                                     break;
                                 case "link":
                                     reader.Read();
-                                    if (reader.NodeType == XmlNodeType.Text) NI.Url = reader.Value;
+                                    if (reader.NodeType == XmlNodeType.Text) newsItem.Url = reader.Value;
                                     break;
                                 case "pubDate":
                                     reader.Read();
                                     // pubDate is parsed with the current culture and re-formatted.
                                     // A value that does not parse throws, and the catch below then
                                     // fails the whole feed.
-                                    if (reader.NodeType == XmlNodeType.Text) NI.Time = Convert.ToDateTime(reader.Value).ToString();
+                                    if (reader.NodeType == XmlNodeType.Text) newsItem.Time = Convert.ToDateTime(reader.Value).ToString();
                                     break;
                                 case "description":
                                     reader.Read();
                                     // Only a CDATA description is taken. A plain-text description
                                     // leaves Description null.
-                                    if (reader.NodeType == XmlNodeType.CDATA) NI.Description = reader.Value;
+                                    if (reader.NodeType == XmlNodeType.CDATA) newsItem.Description = reader.Value;
                                     break;
                             }
                         }
@@ -119,13 +119,13 @@ namespace AldeRix
 
         private void NewsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (NewsList.SelectedItem is NewsItem select)
+            if (NewsList.SelectedItem is NewsItem newsItem)
             {
                 try
                 {
                     // Only absolute http or https links are passed on. This way a feed link cannot
                     // hand Process.Start a local path or another protocol.
-                    if (Uri.TryCreate(select.Url, UriKind.Absolute, out Uri uri) &&
+                    if (Uri.TryCreate(newsItem.Url, UriKind.Absolute, out Uri uri) &&
                         (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
                     {
                         // A URL passed to Process.Start opens in the default browser. Launch

@@ -79,7 +79,7 @@ namespace AldeRix
         /// Read all data from database to memory cache.
         /// </summary>
         /// <returns></returns>
-        public static int GetAllFileTrustRecord()
+        public static int GetAllFileCacheRecord()
         {
             // The writer lock is taken per row, not for the whole loop. On failure, -1 is returned
             // and the list may hold part of the rows.
@@ -106,7 +106,7 @@ namespace AldeRix
         {
             using (var _ = new WriterGuard(App.FileCacheLock))
                 ObjFileCacheList.Clear();//清空缓存内容
-            return GetAllFileTrustRecord();
+            return GetAllFileCacheRecord();
         }
 
         /// <summary>

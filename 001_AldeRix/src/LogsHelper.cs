@@ -122,7 +122,7 @@ namespace AldeRix
 
         private static void QueueExecuter()
         {
-            var flag = false;
+            var saved = false;
             while (!Environment.HasShutdownStarted)
             {
                 while (queue.TryDequeue(out var action))
@@ -138,19 +138,19 @@ namespace AldeRix
                     }
 
                     Thread.Sleep(1);
-                    flag = false;
+                    saved = false;
                 }
 
                 // SaveChanges runs once after each drained batch, and once at startup, then waits
                 // for new work. The queue is polled every 500 ms.
-                if (!flag)
+                if (!saved)
                 {
                     using (new WriterGuard(DataBaseLock))
                     {
                         Log.SaveChanges();
                     }
 
-                    flag = true;
+                    saved = true;
                 }
                 Thread.Sleep(500);
             }

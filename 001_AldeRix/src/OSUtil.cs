@@ -39,7 +39,7 @@ namespace AldeRix
             return serialNumber.ToString();
         }
 
-        private static ulong GetPhisicalMemorySize()
+        private static ulong GetPhysicalMemorySize()
         {
             var memoryStatusEx = new WindowsNativeMethods.MEMORYSTATUSEX();
             checked
@@ -59,7 +59,7 @@ namespace AldeRix
         /// "12348192".
         /// </summary>
         public static void GenGUID() =>
-            Guid = string.Format("{0}{1}", GetDiskSerialNumber(), GetPhisicalMemorySize());
+            Guid = string.Format("{0}{1}", GetDiskSerialNumber(), GetPhysicalMemorySize());
 
         private static bool DoesWin32MethodExist(string moduleName, string methodName)
         {

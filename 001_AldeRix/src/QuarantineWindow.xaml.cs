@@ -16,7 +16,7 @@ namespace AldeRix
         /// <summary>
         /// 防止重入锁
         /// </summary>
-        private static readonly object Object = new object();
+        private static readonly object _object = new object();
 
         /// <summary>
         /// 本窗口的单例实例
@@ -62,7 +62,7 @@ namespace AldeRix
             // inner test keeps two callers from each creating one.
             if (instanceQuarantineWindow == null)
             {
-                lock (Object)
+                lock (_object)
                 {
                     if (instanceQuarantineWindow == null) instanceQuarantineWindow = new QuarantineWindow();
                 }

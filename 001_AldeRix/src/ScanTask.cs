@@ -184,7 +184,7 @@ namespace AldeRix
 
             var targetList =
                 new ConcurrentBag<(int Type, string Path)>();
-            var count = 0;
+            var walkedTargetCount = 0;
             var lockObj = new object();
             var lockObjScan = new object();
 
@@ -193,17 +193,17 @@ namespace AldeRix
 
             var fileCount = 0;
 
-            var searchDisk = new List<Thread>();
+            var workerThreads = new List<Thread>();
 
             var totFileCount = 0;
 
             // One walker thread fills the bag from all targets in parallel.
-            searchDisk.Add(new Thread(() =>
+            workerThreads.Add(new Thread(() =>
             {
                 Parallel.ForEach(info.ScanTarget, (i, state) =>
                 {
                     if (i.Type != 1) state.Break();
-                    SearchFiles(targetList, i.Path, 0, ref count, ref lockObj, ref totFileCount);
+                    SearchFiles(targetList, i.Path, 0, ref walkedTargetCount, ref lockObj, ref totFileCount);
                 });
             })
             {
@@ -219,12 +219,12 @@ namespace AldeRix
             });
             // Two scanner threads consume the bag, or one on a single-processor machine.
             for (var i = 0; i < (Environment.ProcessorCount == 1 ? 1 : 2); i++)
-                searchDisk.Add(new Thread(() =>
+                workerThreads.Add(new Thread(() =>
                 {
                     // The scanners exit only when every top-level target has been walked (each
-                    // raises count once) and the bag is drained. Until then an empty bag just
+                    // raises walkedTargetCount once) and the bag is drained. Until then an empty bag just
                     // means the walker is still behind.
-                    while (count != info.ScanTarget.Length || targetList.Count != 0)
+                    while (walkedTargetCount != info.ScanTarget.Length || targetList.Count != 0)
                     {
                         // While paused, the scanner sleeps without taking items, so the bag keeps
                         // its place for the resume.
@@ -311,15 +311,15 @@ namespace AldeRix
                                     ? ThreadPriority.AboveNormal
                                     : ThreadPriority.Highest
                 });
-            foreach (var i in searchDisk) i?.Start();
+            foreach (var i in workerThreads) i?.Start();
             // The job is watched once a second. If the state leaves 1..2 (stopped or removed), all
             // search and scan threads are aborted and the job winds down.
-            while (searchDisk.Any(i => i.IsAlive))
+            while (workerThreads.Any(i => i.IsAlive))
             {
                 Thread.Sleep(1000);
                 if (info.ScanProgressState < 1 || info.ScanProgressState > 2)
                 {
-                    foreach (var t in searchDisk)
+                    foreach (var t in workerThreads)
                         try
                         {
                             t?.Abort();
@@ -406,7 +406,7 @@ namespace AldeRix
         }
 
         private static void SearchFiles(ConcurrentBag<(int Type, string Path)> targetFileList, string filePath,
-            int step, ref int callback, ref object lockObj, ref int totFileCount)
+            int step, ref int walkedTargetCount, ref object lockObj, ref int totFileCount)
         {
             // Targets may contain "?NAME?" tokens, where each pair of '?' encloses an environment
             // variable name. Every token is replaced by that variable's value, so "?TEMP?" becomes
@@ -479,7 +479,7 @@ namespace AldeRix
                     try
                     {
                         foreach (var di in Directory.GetDirectories(filePath))
-                            SearchFiles(targetFileList, di, step + 1, ref callback, ref lockObj, ref totFileCount);
+                            SearchFiles(targetFileList, di, step + 1, ref walkedTargetCount, ref lockObj, ref totFileCount);
                     }
                     catch (Exception)
                     {
@@ -490,12 +490,12 @@ namespace AldeRix
             {
             }
 
-            // Only the top-level call (step 0) raises callback. This makes callback equal to the
+            // Only the top-level call (step 0) raises walkedTargetCount. This makes it equal to the
             // number of targets walked, which the scanners compare with ScanTarget.Length.
             if (step == 0)
                 lock (lockObj)
                 {
-                    callback++;
+                    walkedTargetCount++;
                 }
         }
 

@@ -46,7 +46,7 @@ namespace AldeRix
                             for (var i = ScanInfoCollection.Count - 1; i >= 0; i--)
                             {
                                 if (
-                                    !ScanTask.ScanLists.Any(@do => @do.Key == ScanInfoCollection[i].ScanGuid))
+                                    !ScanTask.ScanLists.Any(entry => entry.Key == ScanInfoCollection[i].ScanGuid))
                                 {
                                     ScanInfoCollection.RemoveAt(i);
                                 }
@@ -128,9 +128,9 @@ namespace AldeRix
                 {
                     foreach (var child in panel.Children)
                     {
-                        if (child is TextBlock btn)
+                        if (child is TextBlock textBlock)
                         {
-                            return btn.Text;
+                            return textBlock.Text;
                         }
                     }
                 }
