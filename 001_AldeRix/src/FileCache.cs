@@ -65,7 +65,6 @@ namespace AldeRix
                 SQLiteConnection.CreateFile(FileCachePath);//创建数据库
                 //  创建数据表
                 StringBuilder sql = new StringBuilder();
-                sql.Clear();
                 sql.Append("CREATE TABLE IF NOT EXISTS FileCacheTable (");
                 // A SHA-1 in hex is 40 characters. As primary key, the hash holds one result per
                 // file, and a duplicate or null rolls back the statement.

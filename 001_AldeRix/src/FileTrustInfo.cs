@@ -69,7 +69,6 @@ namespace AldeRix
             {
                 SQLiteConnection.CreateFile(TrustListPath);
                 var sqlCreateTable = new StringBuilder();
-                sqlCreateTable.Clear();
                 sqlCreateTable.Append("CREATE TABLE IF NOT EXISTS FileTrustTable (");
                 // The column order path then hash matters, because ImportTrustList reads columns
                 // by position 0 and 1.

@@ -30,7 +30,6 @@ namespace AldeRix
             {
                 SQLiteConnection.CreateFile(LogsPath);
                 var sqlStr = new StringBuilder();
-                sqlStr.Clear();
                 sqlStr.Append("CREATE TABLE IF NOT EXISTS LogsSummary (");
                 sqlStr.Append("Guid nvarchar(1024) NOT NULL PRIMARY KEY,");
                 sqlStr.Append("Time datetime NOT NULL,");

@@ -103,7 +103,7 @@ namespace AldeRix
             if (!VerifyConfig(0, 1, Update_Server)) return false;
             // Period is stored in whole hours and defaults to 1. For example, Period=24 gives a
             // one-day TimeSpan. The check rejects negative hours.
-            Update_Period = TimeSpan.FromHours(WindowsNativeMethods.GetPrivateProfileInt("Update", "Period", (int)TimeSpan.FromHours(1).TotalHours, ProgramConfigPath));
+            Update_Period = TimeSpan.FromHours(WindowsNativeMethods.GetPrivateProfileInt("Update", "Period", 1, ProgramConfigPath));
             if (!VerifyConfig(0, int.MaxValue, (int)Update_Period.TotalHours)) return false;
 
             StringBuilder cloudValue = new StringBuilder(256);

@@ -40,8 +40,7 @@ namespace AldeRix
             InitializeComponent();
             QuarantineDataGrid.ItemsSource = _objQuarantineGridInfo;
             GetQuarantineFileList();
-            var tThread = new System.Threading.Thread(GetQuarantineFileList);
-            tThread.Start();
+            new System.Threading.Thread(GetQuarantineFileList).Start();
         }
 
         public void RefreshDataGridHeader()
@@ -96,8 +95,7 @@ namespace AldeRix
                 var pInfo = new System.IO.DirectoryInfo(Quarantine.QuarantineDir);
                 // Only "*.bin" files count as entries. The name without its extension is the id
                 // passed to LoadFileInfo.
-                var i = pInfo.EnumerateFiles("*.bin");
-                foreach (var fileInfo in i)
+                foreach (var fileInfo in pInfo.EnumerateFiles("*.bin"))
                 {
                     var fileQuarantineInfo = Quarantine.LoadFileInfo(
                         System.IO.Path.GetFileNameWithoutExtension(fileInfo.FullName), Quarantine.QuarantineDir);
@@ -150,7 +148,7 @@ namespace AldeRix
                         // Integer division runs before the item counts as done. With 4 items this
                         // shows 0, 25, 50 and 75, and never reaches 100 before the bar is hidden.
                         // With no checked items the loop never divides.
-                        ProgressView.Value = (double) (i * 100 / list.Count);
+                        ProgressView.Value = i * 100 / list.Count;
                         ProgressLabel.Content =
                             $"{Math.Round((double) (i * 100 / list.Count), 1, MidpointRounding.AwayFromZero)} %";
                     });
@@ -184,7 +182,7 @@ namespace AldeRix
                     Quarantine.Delete(list[i].FileId, Quarantine.QuarantineDir);
                     Dispatcher.Invoke(() =>
                     {
-                        ProgressView.Value = (double) (i * 100 / list.Count);
+                        ProgressView.Value = i * 100 / list.Count;
                         ProgressLabel.Content =
                             $"{Math.Round((double) (i * 100 / list.Count), 1, MidpointRounding.AwayFromZero)} %";
                     });

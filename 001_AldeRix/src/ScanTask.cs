@@ -71,7 +71,7 @@ namespace AldeRix
             {
                 switch (info.Type)
                 {
-                    case 1: // quick scan
+                    case (int)ScanTaskType.QuickScan:
                         // The "?...?" entries are resolved by SearchFiles. CommonProgramW6432 is
                         // added only on 64-bit systems.
                         info.ScanTarget = (OSUtil.Is64BitOS()
@@ -93,13 +93,13 @@ namespace AldeRix
                                 new ScanLogSummary
                                 {
                                     FileCount = 0,
-                                    ScanType = 1,
+                                    ScanType = (int)ScanTaskType.QuickScan,
                                     ThreatCount = 0
                                 });
 
                         ScanThread(info);
                         break;
-                    case 2: // scan of all fixed drives
+                    case (int)ScanTaskType.FullScan: // scan of all fixed drives
                         // Drive IDs are bare, such as "C:". SearchFiles appends the backslash.
                         info.ScanTarget = GetDeviceId(false).Select(i => (1, i)).ToArray();
                         if (info.Scan_Log == 1)
@@ -107,7 +107,7 @@ namespace AldeRix
                                 new ScanLogSummary
                                 {
                                     FileCount = 0,
-                                    ScanType = 2,
+                                    ScanType = (int)ScanTaskType.FullScan,
                                     ThreatCount = 0
                                 });
 
@@ -119,7 +119,7 @@ namespace AldeRix
                                 new ScanLogSummary
                                 {
                                     FileCount = 0,
-                                    ScanType = 3,
+                                    ScanType = (int)ScanTaskType.CustomScan,
                                     ThreatCount = 0
                                 });
 

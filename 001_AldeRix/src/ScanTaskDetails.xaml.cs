@@ -142,7 +142,7 @@ namespace AldeRix
 
 					// TotalHours keeps hours past 24 from wrapping: 26 h 5 min 9 s shows as
 					// 26:05:09.
-					LbTimeCost.Content = $"{(int)span.TotalHours:D2}:{Convert.ToInt32(span.Minutes):D2}:{Convert.ToInt32(span.Seconds):D2}";
+					LbTimeCost.Content = $"{(int)span.TotalHours:D2}:{span.Minutes:D2}:{span.Seconds:D2}";
 					LbThreatFound.Content = cnt;
 					// Counts ItemState 1 (quarantined or deleted) and 2 (trusted). 3 marks a
 					// failed attempt and is not counted.

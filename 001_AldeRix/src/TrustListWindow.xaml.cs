@@ -140,8 +140,7 @@ namespace AldeRix
             var result = openFileDlg.ShowDialog();
             if (result == true)
             {
-                var filenames = openFileDlg.FileNames;
-                foreach (var fileName in filenames)
+                foreach (var fileName in openFileDlg.FileNames)
                 {
                     await Task.Run(async () =>
                     {
