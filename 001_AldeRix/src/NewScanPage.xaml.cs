@@ -18,7 +18,7 @@ namespace AldeRix
         /// <summary>
         /// Until this is set, every button still queues its scan but leaves this page showing.
         /// </summary>
-        public void SetMainPageDetails(Action d) => _mainPageDelegate = d;
+        public void SetMainPageDelegate(Action d) => _mainPageDelegate = d;
 
         /// <summary>
         /// Queues the scan, then returns to the main page.

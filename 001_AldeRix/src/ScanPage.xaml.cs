@@ -19,7 +19,7 @@ namespace AldeRix
             _scanList = new ScanTaskMgr();
             // The delegate is set before the list is shown, so its row actions reach
             // ChangeContent.
-            _scanList.SetMainWindowDelegate(ChangeContent);
+            _scanList.SetMainPageDelegate(ChangeContent);
             ScanContent.Navigate(_scanList);
         }
 
@@ -72,7 +72,7 @@ namespace AldeRix
         {
             var newScanPage = new NewScanPage();
 
-            newScanPage.SetMainPageDetails(ChangeToList);
+            newScanPage.SetMainPageDelegate(ChangeToList);
             ScanContent.Navigate(newScanPage);
         }
     }

@@ -107,7 +107,7 @@ namespace AldeRix
             }).Start();
         }
 
-        public void SetMainWindowDelegate(Action<string, int> t)
+        public void SetMainPageDelegate(Action<string, int> t)
         {
             _mainPageDelegate = t;
         }
