@@ -222,8 +222,8 @@ namespace AldeRix
                 workerThreads.Add(new Thread(() =>
                 {
                     // The scanners exit only when every top-level target has been walked (each
-                    // raises walkedTargetCount once) and the bag is drained. Until then an empty bag just
-                    // means the walker is still behind.
+                    // raises walkedTargetCount once) and the bag is drained. Until then an empty
+                    // bag just means the walker is still behind.
                     while (walkedTargetCount != info.ScanTarget.Length || targetList.Count != 0)
                     {
                         // While paused, the scanner sleeps without taking items, so the bag keeps
